@@ -1,0 +1,19 @@
+using System;
+using System.Windows.Forms;
+
+namespace SELVOTRA
+{
+	public class startup
+	{
+		/// <summary>
+		/// Windows Forms requires the UI thread to run in a single-threaded apartment.
+		/// </summary>
+		[STAThread]
+		private static void Main(string[] args)
+		{
+			frmMain mainForm = new frmMain();
+
+			Application.Run(mainForm);
+        }
+    }
+}
