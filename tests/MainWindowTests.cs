@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Mono.Data.Sqlite;
 using SELVOTRA;
@@ -47,6 +48,29 @@ public class MainWindowTests
             Tax(versionTable + "INSERT INTO Version VALUES (" + refusal[0].Replace('.', ',') + ")");
             Assert.Equal(new[] { "Please update the latest version for " + refusal[1] + " before you can run this Service pack." }, Click());
             Assert.Equal(refusal[0], Query("SELECT Major || '.' || Revision FROM Version"));
+        }
+    }
+
+    [Fact]
+    public void LoadsDefaultDataAfterTheScript()
+    {
+        Tax(versionTable + "INSERT INTO Version VALUES (2010, 25);" +
+            "CREATE TABLE Kind(Id int, Name text); CREATE TABLE Item(Id int, KindId int, Note text)");
+        string data = Path.Combine(folder, "DefData");
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(data, "2011", "1", "DefDataMaster"));
+            Directory.CreateDirectory(Path.Combine(data, "2011", "1", "DefDataDetail"));
+            Encoding unicode = new UnicodeEncoding(false, false);
+            File.WriteAllText(Path.Combine(data, "2011", "1", "DefDataMaster", "Kind.bcp"), "1\tBook\r\n2\tPen\r\n", unicode);
+            File.WriteAllText(Path.Combine(data, "2011", "1", "DefDataDetail", "Item.bcp"), "1\t1\tRed\r\n2\t2\t\r\n", unicode);
+            Assert.Equal(new[] { "The service pack is installed." }, Click());
+            Assert.Equal("1 Book,2 Pen", Query("SELECT group_concat(Id || ' ' || Name) FROM Kind"));
+            Assert.Equal("1 1 Red,2 2 NULL", Query("SELECT group_concat(Id || ' ' || KindId || ' ' || ifnull(Note, 'NULL')) FROM Item"));
+        }
+        finally
+        {
+            Directory.Delete(data, true);
         }
     }
 
