@@ -17,20 +17,21 @@ public class MainWindowTests
     private static readonly string folder = Path.GetDirectoryName(typeof(frmMain).Assembly.Location);
     private static readonly string taxFile = Path.Combine(folder, "Data", "Tax.db");
     private const string versionTable = "CREATE TABLE Version(Major int, Revision int);";
+    private const string versionQuery = "SELECT Major || '.' || Revision FROM Version";
 
     [Fact]
     public void UpgradesTaxToTheServicePack()
     {
         Tax(versionTable + "INSERT INTO Version VALUES (2010, 25)");
         Assert.Equal(new[] { "The service pack is installed." }, Click());
-        Assert.Equal("2011.1", Query("SELECT Major || '.' || Revision FROM Version"));
+        Assert.Equal("2011.1", Query(versionQuery));
         // A second run must not update Version again.
         Query("CREATE TRIGGER Unchanged BEFORE UPDATE ON Version BEGIN SELECT RAISE(FAIL, 'updated'); END");
         Assert.Equal(new[] { "The service pack is installed." }, Click());
 
         Tax(versionTable + "INSERT INTO Version VALUES (2009, 19)");
         Assert.Equal(new[] { "The service pack is installed." }, Click());
-        Assert.Equal("2011.1", Query("SELECT Major || '.' || Revision FROM Version"));
+        Assert.Equal("2011.1", Query(versionQuery));
     }
 
     [Fact]
@@ -47,7 +48,7 @@ public class MainWindowTests
         {
             Tax(versionTable + "INSERT INTO Version VALUES (" + refusal[0].Replace('.', ',') + ")");
             Assert.Equal(new[] { "Please update the latest version for " + refusal[1] + " before you can run this Service pack." }, Click());
-            Assert.Equal(refusal[0], Query("SELECT Major || '.' || Revision FROM Version"));
+            Assert.Equal(refusal[0], Query(versionQuery));
         }
     }
 
