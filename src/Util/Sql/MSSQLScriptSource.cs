@@ -50,9 +50,9 @@ namespace Util.Sql {
                         scriptSegment.Length = 0;
                     }
                 } else {
-                    // USE must be followed by whitespace, so lines such as "USER ..." stay
-                    // ordinary text.
-                    if(upperLine.StartsWith(useString) && char.IsWhiteSpace(upperLine, useString.Length)) {
+                    // USE must be followed by whitespace, so lines such as "USER ..." or a lone
+                    // "USE" stay ordinary text.
+                    if(upperLine.StartsWith(useString) && upperLine.Length > useString.Length && char.IsWhiteSpace(upperLine, useString.Length)) {
                         result = scriptSegment.ToString().Trim();
                         if(result != string.Empty) {
                             cachedUseLine = line;
@@ -69,6 +69,12 @@ namespace Util.Sql {
                             if(result != string.Empty) {
                                 scriptSegment.Append(line);
                                 scriptSegment.Append("\r\n");
+                            } else if(line.StartsWith("/*")) {
+                                // A block comment is dropped up to the line that closes it.
+                                string rest = line.Substring(2);
+                                while(rest != null && !rest.Contains("*/")) {
+                                    rest = reader.ReadLine();
+                                }
                             }
                         } else {
                             scriptSegment.Append(line);
