@@ -68,6 +68,9 @@ public class MainWindowTests
             Assert.Equal(new[] { "The service pack is installed." }, Click());
             Assert.Equal("1 Book,2 Pen", Query("SELECT group_concat(Id || ' ' || Name) FROM Kind"));
             Assert.Equal("1 1 Red,2 2 NULL", Query("SELECT group_concat(Id || ' ' || KindId || ' ' || ifnull(Note, 'NULL')) FROM Item"));
+            // Without table Item, bcp.exe fails and the window shows it.
+            Tax(versionTable + "INSERT INTO Version VALUES (2010, 25); CREATE TABLE Kind(Id int, Name text)");
+            Assert.Matches(@"^bcp\.exe could not load .*Item\.bcp$", Click().Single());
         }
         finally
         {

@@ -40,7 +40,7 @@ namespace SELVOTRA
             string text = LoadManifestResource(name);
             if(text != null) {
                 MemoryStream stream = new MemoryStream(
-                    Encoding.ASCII.GetBytes(text));
+                    Encoding.UTF8.GetBytes(text));
                 return new MSSQLScriptSource(stream);
             }
             return null;
@@ -74,9 +74,15 @@ namespace SELVOTRA
                             filePath,
                             this.InstanceName);
                         psi.WindowStyle = ProcessWindowStyle.Hidden;
-                        Process p = Process.Start(psi);
-                        // Waits so each file finishes loading before the next starts.
-                        p.WaitForExit();
+                        using(Process p = Process.Start(psi))
+                        {
+                            // Waits so each file finishes loading before the next starts.
+                            p.WaitForExit();
+                            if(p.ExitCode != 0)
+                            {
+                                throw new System.Exception(string.Format("bcp.exe could not load {0}", filePath));
+                            }
+                        }
                     }
 
                     base.InstallDefaultData(major, revision);
