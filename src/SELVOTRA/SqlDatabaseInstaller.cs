@@ -72,20 +72,20 @@ namespace SELVOTRA {
                 }
                 conn.ChangeDatabase(DatabaseName);
                 command = new SqlCommand("SELECT Major FROM Version", conn);
-                object tmp = command.ExecuteScalar();
-                if(tmp == null) {
+                object majorValue = command.ExecuteScalar();
+                if(majorValue == null) {
                     MessageBox.Show("Version not found");
                     return false;
                 }
                 command = new SqlCommand("SELECT Revision FROM Version", conn);
-                object tmp2 = command.ExecuteScalar();
-                if(tmp2 == null) {
+                object revisionValue = command.ExecuteScalar();
+                if(revisionValue == null) {
                     MessageBox.Show("Revision not found");
                     return false;
                 }
                 // These casts require Major and Revision to be int columns.
-                currentMajor = (int)tmp;
-                currentRevision = (int)tmp2;
+                currentMajor = (int)majorValue;
+                currentRevision = (int)revisionValue;
                 // Only 2009.19 and 2010.25 are accepted as starting points below 2011. Lower
                 // versions, and 2009 with a revision above 19, are rejected.
                 if (currentMajor < 2009)
