@@ -107,8 +107,8 @@ namespace SELVOTRA {
 
                     // Setting 2011.0 makes the loop below start at 2011.1, so no 2009 or 2010
                     // scripts run from here.
-                    currentMajor = 2011;
-                    currentRevision = 0;
+                    currentMajor = thisMajor;
+                    currentRevision = thisRevision;
                 
                 
                 }
@@ -129,8 +129,8 @@ namespace SELVOTRA {
                 else if (currentMajor == 2010 && currentRevision == 25)
                 {
 
-                    currentMajor = 2011;
-                    currentRevision = 0;
+                    currentMajor = thisMajor;
+                    currentRevision = thisRevision;
 
 
                 }
