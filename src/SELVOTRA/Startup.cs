@@ -11,9 +11,7 @@ namespace SELVOTRA
 		[STAThread]
 		private static void Main(string[] args)
 		{
-			frmMain mainForm = new frmMain();
-
-			Application.Run(mainForm);
+			Application.Run(new frmMain());
         }
     }
 }
