@@ -10,7 +10,7 @@ using Util.Sql;
 
 namespace SELVOTRA
 {
-    public class JALRATOServerSqlDatabaseInstaller : SELVOTRA.SqlDatabaseInstaller
+    public class JALRATOServerSqlDatabaseInstaller : SqlDatabaseInstaller
     {
         public JALRATOServerSqlDatabaseInstaller()
         {
